@@ -67,7 +67,7 @@ public static class reg
         uint valueType = 0x0u;
         var value = new System.Text.StringBuilder(1024);
         uint valueSize = 1024u;
-        winapi.RegOpenKeyEx(RegistryHive.LocalMachine, ref subkey, 0, 0xf013f, out key);
+        winapi.RegOpenKeyEx(RegistryHive.LocalMachine, subkey, 0, 0xf013f, out key);
         winapi.RegQueryValueExA(key, "workdir", 0, ref valueType, value, ref valueSize);
         winapi.RegCloseKey(key);
         return value.ToString();
