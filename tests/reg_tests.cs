@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Microsoft.Win32;
 using Xunit;
 using util;
