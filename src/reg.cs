@@ -17,8 +17,8 @@ public static class reg
         if (NetVersions!=null)
             return NetVersions;
         System.Collections.ArrayList result = new System.Collections.ArrayList();
-        using (RegistryKey ndpKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "")
-            .OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
+        using (RegistryKey hklm = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, ""))
+        using (RegistryKey ndpKey = hklm.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
         {
             foreach (string versionKeyName in ndpKey.GetSubKeyNames())
             {
@@ -37,12 +37,14 @@ public static class reg
                             if (name != "")
                                 sp = subKey.GetValue("SP", "").ToString();
                             install = subKey.GetValue("Install", "").ToString();
+                            subKey.Close();
                             if (install == "1") {
                                 result.Add(versionKeyName);
                                 break;
                             }
                         }
                     }
+                    versionKey.Close();
                 }
             }
         }
@@ -67,7 +69,9 @@ public static class reg
         uint valueType = 0x0u;
         var value = new System.Text.StringBuilder(1024);
         uint valueSize = 1024u;
-        winapi.RegOpenKeyEx(RegistryHive.LocalMachine, subkey, 0, 0xf013f, out key);
+        // KEY_READ in the 64-bit view
+        if (winapi.RegOpenKeyEx(RegistryHive.LocalMachine, subkey, 0, 0x20119, out key) != 0)
+            return "";
         winapi.RegQueryValueExA(key, "workdir", 0, ref valueType, value, ref valueSize);
         winapi.RegCloseKey(key);
         return value.ToString();

@@ -494,32 +494,36 @@ public static class util
         return Task.Factory.StartNew(() =>
         {         
             Process p = proc ?? new Process();
-            p.StartInfo.FileName = file;
-            p.StartInfo.Arguments = util.argv_to_shell(args);
-            logger.Instance.info("Proc starting " + file + " " + p.StartInfo.Arguments);
-            p.Start();
-            if (async_stdio) {
-                if (p.StartInfo.RedirectStandardOutput)
-                    p.BeginOutputReadLine();
-                if (p.StartInfo.RedirectStandardError)
-                    p.BeginErrorReadLine();
-            }
-            if (p.HasExited)
-                return p.ExitCode;
-            logger.Instance.info("Proc started PID " + p.Id);
-            if (!wait_term)
-                return 0;
-            p.WaitForExit(30 * 1000);
-            if (!p.HasExited) {
-                p.WaitForExit(30 * 60 * 1000);
-                if (!p.HasExited) {
-                    logger.Instance.err("Proc still running, killing");
-                    p.Kill();
-                    p.WaitForExit();
+            // a Process made here is disposed here; the caller's stays the caller's
+            using (proc == null ? p : null)
+            {
+                p.StartInfo.FileName = file;
+                p.StartInfo.Arguments = util.argv_to_shell(args);
+                logger.Instance.info("Proc starting " + file + " " + p.StartInfo.Arguments);
+                p.Start();
+                if (async_stdio) {
+                    if (p.StartInfo.RedirectStandardOutput)
+                        p.BeginOutputReadLine();
+                    if (p.StartInfo.RedirectStandardError)
+                        p.BeginErrorReadLine();
                 }
+                if (p.HasExited)
+                    return p.ExitCode;
+                logger.Instance.info("Proc started PID " + p.Id);
+                if (!wait_term)
+                    return 0;
+                p.WaitForExit(30 * 1000);
+                if (!p.HasExited) {
+                    p.WaitForExit(30 * 60 * 1000);
+                    if (!p.HasExited) {
+                        logger.Instance.err("Proc still running, killing");
+                        p.Kill();
+                        p.WaitForExit();
+                    }
+                }
+                logger.Instance.info("Proc exited status " + p.ExitCode);
+                return p.ExitCode;
             }
-            logger.Instance.info("Proc exited status " + p.ExitCode);
-            return p.ExitCode;
         });
     }
 
@@ -631,11 +635,12 @@ public static class util
 
     /// <summary>
     /// Elapsed fires on a pool thread. cb runs through Send on the SynchronizationContext captured
-    /// from the calling thread. A one-shot timer stops and disposes itself after its callback.
+    /// from the calling thread, or on the pool thread when the caller has none. A one-shot timer
+    /// stops and disposes itself after its callback.
     /// </summary>
     public static object set_timer(Action cb, int timeout, bool reset)
     {
-        SynchronizationContext sync = SynchronizationContext.Current;
+        SynchronizationContext sync = SynchronizationContext.Current ?? new SynchronizationContext();
         var t = new System.Timers.Timer { AutoReset = reset, Interval = timeout };
         t.Elapsed += new ElapsedEventHandler((s, e) => 
         {

@@ -11,10 +11,13 @@
 #include <unistd.h>
 
 #define ERROR_FILE_NOT_FOUND 2
+#define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_MORE_DATA 234
 #define REG_SZ 1
 #define HKEY_LOCAL_MACHINE 0x80000002u
+/* KEY_SET_VALUE, KEY_CREATE_SUB_KEY, KEY_CREATE_LINK, DELETE, WRITE_DAC, WRITE_OWNER */
+#define KEY_WRITE_RIGHTS 0xd0026u
 
 /* UTF-16 from a CharSet.Unicode string, to UTF-8 */
 static char *utf16_to_utf8(const uint16_t *s)
@@ -136,6 +139,12 @@ int RegOpenKeyExW(uint32_t hive, const uint16_t *subkey, uint32_t options, uint3
     {
         free(path);
         return ERROR_FILE_NOT_FOUND;
+    }
+    /* as on Windows, write rights are granted only to who may write the key */
+    if ((sam & KEY_WRITE_RIGHTS) && euidaccess(path, W_OK) != 0)
+    {
+        free(path);
+        return ERROR_ACCESS_DENIED;
     }
     *result = path;
     return 0;

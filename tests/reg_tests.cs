@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Xunit;
 using util;
@@ -9,6 +10,9 @@ public class reg_tests : IDisposable
     private readonly string path = @"SOFTWARE\UtilTest" + Guid.NewGuid().ToString("N");
     private readonly RegistryKey saved_key = reg.def_reg_key;
     private readonly string saved_path = reg.def_reg_path;
+
+    [DllImport("libc")]
+    private static extern int seteuid(uint euid);
 
     public reg_tests()
     {
@@ -45,6 +49,16 @@ public class reg_tests : IDisposable
         Assert.Equal("/opt/a&b <c>", reg.get_workdir());
         Assert.Equal("/opt/a&b <c>", reg.get_workdir_native());
         Assert.Null(reg.get_value(Registry.CurrentUser, path, "workdir"));
+        // a user who may not write HKLM, as a process that is not elevated, reads it too
+        Assert.Equal(0, seteuid(65534));
+        try
+        {
+            Assert.Equal("/opt/a&b <c>", reg.get_workdir_native());
+        }
+        finally
+        {
+            seteuid(0);
+        }
     }
 
     [Fact]

@@ -98,6 +98,12 @@ public class timer_tests
             util.util.clear_timeout(cancelled);
             Thread.Sleep(200);
             Assert.Equal(1, once);
+            // a thread with no context, as a console or pool thread, runs cb itself
+            SynchronizationContext.SetSynchronizationContext(null);
+            util.util.set_timeout(() => once++, 20);
+            for (int i = 0; i < 40 && once == 1; i++)
+                Thread.Sleep(50);
+            Assert.Equal(2, once);
         }
         finally
         {
