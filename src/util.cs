@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Net;
 using System.Text;
-using System.Timers;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -642,12 +641,12 @@ public static class util
     {
         SynchronizationContext sync = SynchronizationContext.Current ?? new SynchronizationContext();
         var t = new System.Timers.Timer { AutoReset = reset, Interval = timeout };
-        t.Elapsed += new ElapsedEventHandler((s, e) => 
+        t.Elapsed += (s, e) => 
         {
-            sync.Send(param0 => cb(), null);
+            sync.Send(state => cb(), null);
             if (!reset)
                 clear_timer(t);
-        });
+        };
         t.Start();
         return t;
     }
