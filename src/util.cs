@@ -94,10 +94,10 @@ public static class util
         {
             using (Process p = Process.GetCurrentProcess())
             {
-                bool retVal;
-                if (!winapi.IsWow64Process(p.Handle, out retVal))
+                bool is_wow64;
+                if (!winapi.IsWow64Process(p.Handle, out is_wow64))
                     return false;
-                return retVal;
+                return is_wow64;
             }
         }
         else
@@ -381,7 +381,7 @@ public static class util
         {
             for (int y = 0; y < rc.bottom; y += 5)
             {
-                winapi.SendMessage(hwnd, winapi.WM_MOUSEMOVE, (IntPtr)0, (IntPtr)((y << 16) | x));
+                winapi.SendMessage(hwnd, winapi.WM_MOUSEMOVE, IntPtr.Zero, (IntPtr)((y << 16) | x));
             }
         }
         return true;
@@ -457,8 +457,7 @@ public static class util
         {
             try
             {
-                string json;
-                json = await web_client_string_async(url);
+                string json = await web_client_string_async(url);
                 if (json != null)
                     return JObject.Parse(json);
             }
