@@ -23,7 +23,6 @@ public static class NetDownloader
             int chunks = (int)Math.Ceiling((double)total_size / chunk_size);
             string last_p = "";
             bool failed = false;
-            EventHandler<DownloadProgressChangedEventArgs> OnProgress = null;
             for (int i=0; i<chunks; i++)
             {
                 long to = chunk_size * (i + 1) - 1;
@@ -37,17 +36,16 @@ public static class NetDownloader
                 d2.DownloadPath = file;
                 d2.HasChecked = true;
                 d2.TotalSize = chunk_len;
-                d2.DownloadProgressChanged += OnProgress = (s, e)=>
+                d2.DownloadProgressChanged += (s, e)=>
                 {
                     int downloaded = (int)(i * chunk_size + e.ReceivedSize);
-                    int total = (int)total_size;
                     if (dl_progress!=null)
-                        dl_progress(downloaded, total);
-                    double p_fp = (double)downloaded*100/(double)total;
+                        dl_progress(downloaded, total_size);
+                    double p_fp = (double)downloaded*100/total_size;
                     string p = Math.Truncate(p_fp).ToString();
                     if (last_p!=p)
                     {
-                        logger.Instance.info("Downloaded "+downloaded+" of "+total);
+                        logger.Instance.info("Downloaded "+downloaded+" of "+total_size);
                         last_p = p;
                         if (update_progress!=null)
                             update_progress();
