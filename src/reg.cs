@@ -65,12 +65,11 @@ public static class reg
     public static string get_workdir_native()
     {
         UIntPtr key = UIntPtr.Zero;
-        string subkey = def_reg_path;
         uint valueType = 0x0u;
         var value = new System.Text.StringBuilder(1024);
         uint valueSize = 1024u;
         // KEY_READ in the 64-bit view
-        if (winapi.RegOpenKeyEx(RegistryHive.LocalMachine, subkey, 0, 0x20119, out key) != 0)
+        if (winapi.RegOpenKeyEx(RegistryHive.LocalMachine, def_reg_path, 0, 0x20119, out key) != 0)
             return "";
         winapi.RegQueryValueExA(key, "workdir", 0, ref valueType, value, ref valueSize);
         winapi.RegCloseKey(key);
